@@ -1,0 +1,7 @@
+namespace HardwareTokenHandler
+{
+    internal class ODataResponse<T>
+    {
+        public T Value { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+
+namespace HardwareTokenHandler
+{
+    internal class WellKnownConfig
+    {
+        [JsonProperty("token_endpoint")]
+        public string TokenEndpoint { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace HardwareTokenHandler;
+
+public enum YubiKeyConnectionState
+{
+    Multiple,
+    None,
+    One
+}
