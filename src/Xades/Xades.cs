@@ -22,6 +22,14 @@ public class CertDigest : XmlElement
     }
 }
 
+public class CanonicalizationMethod : XmlElement
+{
+    public CanonicalizationMethod(XmlDocument doc) : base(Constants.DsNamespacePrefix, "CanonicalizationMethod", Constants.DsigNamespaceUrl, doc)
+    {
+        this.SetAttribute(Constants.AlgorithmAttribute, Constants.DsigExcC14NTransformUrl);
+    }
+}
+
 public class DataObjectFormat : XmlElement
 {
     public DataObjectFormat(XmlDocument doc, string id, string mimeType) : base(Constants.XadesNamespacePrefix, "DataObjectFormat", Constants.XadesNamespaceUri, doc)
@@ -221,6 +229,14 @@ public class SigningTime : XmlElement
     public SigningTime(XmlDocument doc) : base(Constants.XadesNamespacePrefix, "SigningTime", Constants.XadesNamespaceUri, doc)
     {
         this.InnerText = DateTime.UtcNow.ToString(Constants.TimestampFormat);
+    }
+}
+
+public class Transform : XmlElement
+{
+    public Transform(XmlDocument doc) : base(Constants.DsNamespacePrefix, "Transform", Constants.DsigNamespaceUrl, doc)
+    {
+        this.SetAttribute(Constants.AlgorithmAttribute, Constants.DsigExcC14NTransformUrl);
     }
 }
 

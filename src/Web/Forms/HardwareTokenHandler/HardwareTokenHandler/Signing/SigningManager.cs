@@ -10,6 +10,8 @@ using Yubico.YubiKey;
 using Yubico.YubiKey.Cryptography;
 using Yubico.YubiKey.Piv;
 using HardwareTokenHandler.Xades.XmlElements;
+using Signature = HardwareTokenHandler.Xades.XmlElements.Signature;
+using SignedInfo = HardwareTokenHandler.Xades.XmlElements.SignedInfo;
 
 namespace HardwareTokenHandler
 {
@@ -29,7 +31,7 @@ namespace HardwareTokenHandler
         {
             _yubiKeyDevice = device;
             _keyCollector = keyCollector;
-            _slot = (byte)PivSlot.DigitalSignature;            
+            _slot = (byte)PivSlot.Signing;            
             _yubiKeyCertificate = GetX509Certificate(device);
 
             if (_yubiKeyCertificate.GetRSAPublicKey() != null)
@@ -121,7 +123,7 @@ namespace HardwareTokenHandler
                 {
                     case CertificateAlgorithm.RSA:
                         byte[] signedInfoDigest = canonicalTransform.GetDigestedOutput(SHA512.Create());
-                        int keySize = (_yubiKeyCertificate.GetRSAPublicKey() as RSACng).KeySize;
+                        int keySize = _yubiKeyCertificate.GetRSAPublicKey().KeySize;
                         byte[] formattedDigest = RsaFormat.FormatPkcs1Pss(signedInfoDigest, 5, keySize);
                         return Convert.ToBase64String(session.Sign(_slot, formattedDigest));
                     case CertificateAlgorithm.ECDsa:
