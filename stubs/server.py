@@ -40,10 +40,10 @@ class Handler(BaseHTTPRequestHandler):
         version = VERSION.match(path)
         if path == "/.well-known/openid-configuration":
             self.answer(200, {"token_endpoint": "http://%s/token" % self.headers["Host"]})
-        elif version and self.authorized():
-            self.answer(200, {"value": version.group(1) == self.server.version})
         elif not version:
             self.answer(404)
+        elif self.authorized():
+            self.answer(200, {"value": version.group(1) == self.server.version})
 
     def do_POST(self):
         path = unquote(self.path)
@@ -55,14 +55,14 @@ class Handler(BaseHTTPRequestHandler):
             token = secrets.token_urlsafe(32)
             self.tokens.add(token)
             self.answer(200, {"access_token": token, "token_type": "Bearer"})
-        elif save and self.authorized():
+        elif not save:
+            self.answer(404)
+        elif self.authorized():
             folder = os.path.join(self.server.folder, os.path.basename(save.group(1)))
             os.makedirs(folder, exist_ok=True)
             with open(os.path.join(folder, os.path.basename(save.group(2))), "wb") as file:
                 file.write(self.body())
             self.answer(200)
-        elif not save:
-            self.answer(404)
 
 
 def main():

@@ -22,17 +22,13 @@ namespace HardwareTokenHandler.Tests
             return device;
         }
 
-        private static Func<KeyEntryData, bool> Collector(params string[] pins)
+        private static bool RightPin(KeyEntryData keyEntryData)
         {
-            int call = 0;
-            return keyEntryData =>
+            if (keyEntryData.Request == KeyEntryRequest.VerifyPivPin)
             {
-                if (keyEntryData.Request == KeyEntryRequest.VerifyPivPin)
-                {
-                    keyEntryData.SubmitValue(System.Text.Encoding.UTF8.GetBytes(pins[call++]));
-                }
-                return true;
-            };
+                keyEntryData.SubmitValue(System.Text.Encoding.UTF8.GetBytes(Pin));
+            }
+            return true;
         }
 
         private static byte[] Canonical(XmlNode node)
@@ -47,7 +43,7 @@ namespace HardwareTokenHandler.Tests
         [Fact]
         public void SignGivesVerifiableXadesSignature()
         {
-            string xml = new SigningManager(FindYubiKey(), null, Collector(Pin)).Sign("6f1c", "Contract 7", "cGRm", "anNvbg==");
+            string xml = new SigningManager(FindYubiKey(), null, RightPin).Sign("6f1c", "Contract 7", "cGRm", "anNvbg==");
 
             var document = new XmlDocument();
             document.LoadXml(xml);
@@ -89,7 +85,7 @@ namespace HardwareTokenHandler.Tests
 
             Assert.Throws<OperationCanceledException>(() => signingManager.Sign("6f1c", "Contract 7", "cGRm", "anNvbg=="));
             Assert.True(retried);
-            new SigningManager(FindYubiKey(), null, Collector(Pin)).Sign("6f1c", "Contract 7", "cGRm", "anNvbg==");
+            new SigningManager(FindYubiKey(), null, RightPin).Sign("6f1c", "Contract 7", "cGRm", "anNvbg==");
         }
     }
 }
