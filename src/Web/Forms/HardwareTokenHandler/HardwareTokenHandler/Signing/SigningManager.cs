@@ -97,17 +97,17 @@ namespace HardwareTokenHandler
             switch (_certificateAlgorithm)
             {
                 case CertificateAlgorithm.RSA:
-                    signature.SignedInfo.SignatureMethod.SetAttribute("Algorithm", "http://www.w3.org/2007/05/xmldsig-more#sha512-rsa-MGF1");
+                    signature.SignedInfo.SignatureMethod.SetAttribute(Constants.AlgorithmAttribute, Constants.DsigRSASHA512MGF1Url);
                     break;
                 case CertificateAlgorithm.ECDsa:
                     keySizeECDsa = (_yubiKeyCertificate.GetECDsaPublicKey() as ECDsaCng).KeySize;
                     switch (keySizeECDsa)
                     {
                         case 256:
-                            signature.SignedInfo.SignatureMethod.SetAttribute("Algorithm", "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha256");
+                            signature.SignedInfo.SignatureMethod.SetAttribute(Constants.AlgorithmAttribute, Constants.DsigECDsaSHA256Url);
                             break;
                         case 384:
-                            signature.SignedInfo.SignatureMethod.SetAttribute("Algorithm", "http://www.w3.org/2001/04/xmldsig-more#ecdsa-sha384");
+                            signature.SignedInfo.SignatureMethod.SetAttribute(Constants.AlgorithmAttribute, Constants.DsigECDsaSHA384Url);
                             break;
                     }
                     break;
@@ -124,7 +124,7 @@ namespace HardwareTokenHandler
                     case CertificateAlgorithm.RSA:
                         byte[] signedInfoDigest = canonicalTransform.GetDigestedOutput(SHA512.Create());
                         int keySize = _yubiKeyCertificate.GetRSAPublicKey().KeySize;
-                        byte[] formattedDigest = RsaFormat.FormatPkcs1Pss(signedInfoDigest, 5, keySize);
+                        byte[] formattedDigest = RsaFormat.FormatPkcs1Pss(signedInfoDigest, RsaFormat.Sha512, keySize);
                         return Convert.ToBase64String(session.Sign(_slot, formattedDigest));
                     case CertificateAlgorithm.ECDsa:
                         HashAlgorithm hashAlgorithm = null;
