@@ -22,7 +22,7 @@ namespace HardwareTokenHandler
 
         private readonly IYubiKeyDevice _yubiKeyDevice;
         private readonly Func<KeyEntryData, bool> _keyCollector;
-        private readonly byte _slot = (byte)PivSlot.Authentication;
+        private readonly byte _slot;
         
         private const string PdfMimeType = "application/pdf";
         private const string JsonMimeType = "application/json";
@@ -64,18 +64,13 @@ namespace HardwareTokenHandler
             }
 
             XmlDocument xadesObject = new XmlDocument { PreserveWhitespace = false };
-            SignedProperties signedProperties = new SignedProperties(xadesObject, guid, signingCertDigest, System.Convert.ToBase64String(GetEncodeIssuerSerialV2()), PdfMimeType, JsonMimeType);                                                                           
+            SignedProperties signedProperties = new SignedProperties(xadesObject, guid, signingCertDigest, Convert.ToBase64String(GetEncodeIssuerSerialV2()), PdfMimeType, JsonMimeType);                                                                           
             xadesObject.AppendChild(signedProperties);
 
             canonicalTransform.LoadInput(xadesObject);
             string signedPropertiesDigest = Convert.ToBase64String(canonicalTransform.GetDigestedOutput(SHA512.Create()));
 
-            XmlDocument signedInfoDoc = new XmlDocument { PreserveWhitespace = false };            
-            signedInfoDoc.AppendChild(new SignedInfo(signedInfoDoc, guid, name, pdfDigest, jsonDigest, signedPropertiesDigest));                        
             XmlDocument document = new XmlDocument { PreserveWhitespace = false };
-            XmlNamespaceManager xadesNS = new XmlNamespaceManager(document.NameTable);
-            xadesNS.AddNamespace("xades", "http://uri.etsi.org/01903/v1.3.2#");
-            xadesNS.AddNamespace("ds", "http://www.w3.org/2000/09/xmldsig#");
             XmlDeclaration xmlDeclaration = document.CreateXmlDeclaration("1.0", "UTF-8", "no");
             document.AppendChild(xmlDeclaration);
             Signature signature = new Signature(document, guid, name, pdfDigest, jsonDigest, signedPropertiesDigest, otherCertString);
@@ -100,7 +95,7 @@ namespace HardwareTokenHandler
                     signature.SignedInfo.SignatureMethod.SetAttribute(Constants.AlgorithmAttribute, Constants.DsigRSASHA512MGF1Url);
                     break;
                 case CertificateAlgorithm.ECDsa:
-                    keySizeECDsa = (_yubiKeyCertificate.GetECDsaPublicKey() as ECDsaCng).KeySize;
+                    keySizeECDsa = _yubiKeyCertificate.GetECDsaPublicKey().KeySize;
                     switch (keySizeECDsa)
                     {
                         case 256:
