@@ -7,12 +7,12 @@ namespace HardwareTokenHandler.Tests
 {
     public class ProgramTests
     {
-        private static string[] ParsArgs(string link)
+        private static string[] ParseArgs(string link)
         {
-            var parsArgs = typeof(FormMain).Assembly.GetType("HardwareTokenHandler.Program").GetMethod("ParsArgs", BindingFlags.NonPublic | BindingFlags.Static);
+            var parseArgs = typeof(FormMain).Assembly.GetType("HardwareTokenHandler.Program").GetMethod("ParseArgs", BindingFlags.NonPublic | BindingFlags.Static);
             try
             {
-                return (string[])parsArgs.Invoke(null, new object[] { link });
+                return (string[])parseArgs.Invoke(null, new object[] { link });
             }
             catch (TargetInvocationException ex)
             {
@@ -26,13 +26,13 @@ namespace HardwareTokenHandler.Tests
             string text = "http://localhost:8765/^6f1c^Contract 7^C:\\Docs\\Contract 7.pdf^pdfDigest==^jsonDigest==^jdoe";
             string link = "weltador-dss://" + Convert.ToBase64String(Encoding.UTF8.GetBytes(text)) + "/";
 
-            Assert.Equal(text.Split('^'), ParsArgs(link));
+            Assert.Equal(text.Split('^'), ParseArgs(link));
         }
 
         [Fact]
         public void LinkThatIsNotBase64Throws()
         {
-            Assert.Throws<FormatException>(() => ParsArgs("weltador-dss://not base64!/"));
+            Assert.Throws<FormatException>(() => ParseArgs("weltador-dss://not base64!/"));
         }
     }
 }

@@ -7,7 +7,7 @@ namespace HardwareTokenHandler
 {
     static class Program
     {
-        private const string Delimeter = "^";
+        private const string Delimiter = "^";
         private const string Protocol = "weltador-dss://";
 
         /// <summary>
@@ -34,7 +34,7 @@ namespace HardwareTokenHandler
 
             try
             {
-                string[] pars = ParsArgs(args[0]);
+                string[] pars = ParseArgs(args[0]);
 
                 if (pars.Length != 0)
                 {
@@ -60,13 +60,13 @@ namespace HardwareTokenHandler
             }
         }
 
-        private static string[] ParsArgs(string arg)
+        private static string[] ParseArgs(string arg)
         {
-            var a = arg.Substring(Protocol.Length);
-            var s = a.Remove(a.Length - 1);
-            var decodedArg = Encoding.UTF8.GetString(Convert.FromBase64String(s));
+            var argWithoutProtocol = arg.Substring(Protocol.Length);
+            var encodedArg = argWithoutProtocol.Remove(argWithoutProtocol.Length - 1);
+            var decodedArg = Encoding.UTF8.GetString(Convert.FromBase64String(encodedArg));
 
-            return decodedArg.Split(Delimeter.ToCharArray());
+            return decodedArg.Split(Delimiter.ToCharArray());
         }
     }
 }

@@ -29,7 +29,7 @@ namespace HardwareTokenHandler
                 { "signed-digest", data.ToBase64UrlEncodedString() }
             };
 
-            string tokenEndpoint = await GetRealmFromWellConfigAsync(string.Format(WellKnownConfigEndpoint, host));
+            string tokenEndpoint = await GetTokenEndpointAsync(string.Format(WellKnownConfigEndpoint, host));
             HttpResponseMessage response = await _httpClient.PostAsync(tokenEndpoint, new FormUrlEncodedContent(tokenParams));
 
             try
@@ -49,7 +49,7 @@ namespace HardwareTokenHandler
                 Method = HttpMethod.Get,
                 RequestUri = new Uri(string.Format(VersionCheckEndpoint, host, Util.AssemblyVersion))
             };
-            verifyVersionRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokens.AccessToke);
+            verifyVersionRequest.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokens.AccessToken);
             var verifyVersionResponse = await _httpClient.SendAsync(verifyVersionRequest);
 
             try
@@ -76,7 +76,7 @@ namespace HardwareTokenHandler
                 Content = new StringContent(data, Encoding.UTF8, "application/xml"),
                 RequestUri = new Uri(string.Format(SigningServiceEndpoint, host, guid, fileName))
             };
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokens.AccessToke);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokens.AccessToken);
             var httpResponse = await _httpClient.SendAsync(request);
 
             try
@@ -91,7 +91,7 @@ namespace HardwareTokenHandler
             return true;
         }
 
-        private static async Task<string> GetRealmFromWellConfigAsync(string url)
+        private static async Task<string> GetTokenEndpointAsync(string url)
         {
             string content = await _httpClient.GetStringAsync(url);
             WellKnownConfig wellKnownConfig = JsonConvert.DeserializeObject<WellKnownConfig>(content);

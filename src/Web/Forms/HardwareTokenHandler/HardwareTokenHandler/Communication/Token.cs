@@ -5,7 +5,7 @@ namespace HardwareTokenHandler
     internal class Token
     {
         [JsonProperty("access_token")]
-        public string AccessToke { get; set; }
+        public string AccessToken { get; set; }
 
         [JsonProperty("refresh_token")]
         public string RefreshToken { get; set; }

@@ -47,7 +47,7 @@ namespace HardwareTokenHandler
         public string Sign(string guid, string name, string pdfDigest, string jsonDigest)
         {
             string signingCertDigest = string.Empty;
-            var otherCertString = new List<string>();
+            var certChain = new List<string>();
             XmlDsigExcC14NTransform canonicalTransform = new XmlDsigExcC14NTransform();
 
             X509Certificate2Collection certCollection = new X509Certificate2Collection();
@@ -60,11 +60,11 @@ namespace HardwareTokenHandler
 
             foreach (X509Certificate2 c in certCollection)
             {
-                otherCertString.Add(Convert.ToBase64String(c.RawData));
+                certChain.Add(Convert.ToBase64String(c.RawData));
             }
 
             XmlDocument xadesObject = new XmlDocument { PreserveWhitespace = false };
-            SignedProperties signedProperties = new SignedProperties(xadesObject, guid, signingCertDigest, Convert.ToBase64String(GetEncodeIssuerSerialV2()), PdfMimeType, JsonMimeType);                                                                           
+            SignedProperties signedProperties = new SignedProperties(xadesObject, guid, signingCertDigest, Convert.ToBase64String(GetEncodedIssuerSerialV2()), PdfMimeType, JsonMimeType);                                                                           
             xadesObject.AppendChild(signedProperties);
 
             canonicalTransform.LoadInput(xadesObject);
@@ -73,7 +73,7 @@ namespace HardwareTokenHandler
             XmlDocument document = new XmlDocument { PreserveWhitespace = false };
             XmlDeclaration xmlDeclaration = document.CreateXmlDeclaration("1.0", "UTF-8", "no");
             document.AppendChild(xmlDeclaration);
-            Signature signature = new Signature(document, guid, name, pdfDigest, jsonDigest, signedPropertiesDigest, otherCertString);
+            Signature signature = new Signature(document, guid, name, pdfDigest, jsonDigest, signedPropertiesDigest, certChain);
             var copyPropertiesElem = document.ImportNode(signedProperties, true);
             signature.Object.QualifyingProperties.AppendChild(copyPropertiesElem);
             document.AppendChild(signature);
@@ -150,7 +150,7 @@ namespace HardwareTokenHandler
             }
         }
 
-        private byte[] GetEncodeIssuerSerialV2()
+        private byte[] GetEncodedIssuerSerialV2()
         {
             var writer = new AsnWriter(AsnEncodingRules.DER);
 
