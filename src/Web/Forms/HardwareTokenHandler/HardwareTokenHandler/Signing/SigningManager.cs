@@ -11,7 +11,6 @@ using Yubico.YubiKey.Cryptography;
 using Yubico.YubiKey.Piv;
 using HardwareTokenHandler.Xades.XmlElements;
 using Signature = HardwareTokenHandler.Xades.XmlElements.Signature;
-using SignedInfo = HardwareTokenHandler.Xades.XmlElements.SignedInfo;
 
 namespace HardwareTokenHandler
 {
